@@ -1,14 +1,14 @@
 using Torch;
-using VRage;
-using VRage.Sync;
 using Torch.Views;
-using Torch.Utils;
 using System;
 using System.Xml.Serialization;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 
 namespace UnauthorizedFunSuppressionField {
+    [XmlInclude(typeof(GridOwnerOnlineRule)), XmlInclude(typeof(BlockOwnerOnlineRule)),
+     XmlInclude(typeof(FactionMemberOnlineRule)), XmlInclude(typeof(GridOwnerInactiveRule)),
+     XmlInclude(typeof(AlwaysGriefableRule))]
     public abstract class GriefRuleBase : ViewModel {
         public abstract GriefAuthorizationKind Kind { get; }
     }

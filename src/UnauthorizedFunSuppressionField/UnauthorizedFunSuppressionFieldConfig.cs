@@ -1,12 +1,9 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Torch;
-using VRage;
 using Torch.Views;
-using Torch.Utils;
 using System.Xml.Serialization;
 using NLog;
-using Torch.Commands;
 
 namespace UnauthorizedFunSuppressionField {
     public class UnauthorizedFunSuppressionFieldConfig : ViewModel {

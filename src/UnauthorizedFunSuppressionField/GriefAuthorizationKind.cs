@@ -1,0 +1,9 @@
+namespace UnauthorizedFunSuppressionField {
+    public enum GriefAuthorizationKind {
+        ByGridOwnerOnline,
+        ByBlockOwnerOnline,
+        ByFactionMemberOnline,
+        GridOwnerInactive,
+        Always
+    }
+}

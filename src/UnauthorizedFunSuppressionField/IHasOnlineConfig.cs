@@ -1,0 +1,5 @@
+namespace UnauthorizedFunSuppressionField {
+    public interface IHasOnlineConfig {
+        OnlineRuleConfig OnlineRules { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace UnauthorizedFunSuppressionField {
+    public enum ProtectedGridKind {
+        Static,
+        LargeMoving,
+        LargeStationary,
+        SmallMoving,
+        SmallStationary
+    }
+}
