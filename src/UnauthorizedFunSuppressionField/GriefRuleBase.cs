@@ -150,14 +150,9 @@ namespace UnauthorizedFunSuppressionField {
     public class GriefRuleEntry : ViewModel {
         private GriefRuleBase _rule = new GridOwnerOnlineRule();
 
+        // empty here: XmlSerializer adds the saved grid kinds to this list
         private ObservableCollection<ProtectedGridKindEntry> _protectedGridKinds
-            = new ObservableCollection<ProtectedGridKindEntry>(){
-                new ProtectedGridKindEntry(ProtectedGridKind.Static),
-                new ProtectedGridKindEntry(ProtectedGridKind.LargeMoving),
-                new ProtectedGridKindEntry(ProtectedGridKind.LargeStationary),
-                new ProtectedGridKindEntry(ProtectedGridKind.SmallMoving),
-                new ProtectedGridKindEntry(ProtectedGridKind.SmallStationary)
-            };
+            = new ObservableCollection<ProtectedGridKindEntry>();
         [Display(
             Name = "Grief Kind",
             Description = "Type of grief rule"
@@ -199,6 +194,13 @@ namespace UnauthorizedFunSuppressionField {
         public GriefRuleEntry() { }
         public GriefRuleEntry(GriefAuthorizationKind kind) {
             _rule = GriefRuleFactory.Create(kind);
+            _protectedGridKinds = new ObservableCollection<ProtectedGridKindEntry>(){
+                new ProtectedGridKindEntry(ProtectedGridKind.Static),
+                new ProtectedGridKindEntry(ProtectedGridKind.LargeMoving),
+                new ProtectedGridKindEntry(ProtectedGridKind.LargeStationary),
+                new ProtectedGridKindEntry(ProtectedGridKind.SmallMoving),
+                new ProtectedGridKindEntry(ProtectedGridKind.SmallStationary)
+            };
         }
         public bool AppliesToGridKind(ProtectedGridKind kind) {
             foreach (var e in _protectedGridKinds) {
