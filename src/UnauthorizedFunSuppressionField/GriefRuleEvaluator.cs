@@ -60,15 +60,16 @@ namespace UnauthorizedFunSuppressionField {
                     steam_id,
                     out var player_info)
                 ) {
-                    // Player online - the proximity check decides once the join window has passed
+                    // Player online - griefable once the join window has passed and the proximity check holds
                     TimeSpan elapsed_since_login = now - history_record.LastLogin;
                     if (elapsed_since_login.TotalSeconds < rule.SecondsAfterJoinGriefAllowed)
                         continue;
-                    return _radiusCheck(
+                    if (_radiusCheck(
                         player_info.GetPosition(),
                         grid,
                         rule.RequiredProximityMeters
-                    );
+                    ))
+                        return true;
                 }
                 else {
                     if (!history_record.LastLogout.HasValue) {
@@ -94,11 +95,12 @@ namespace UnauthorizedFunSuppressionField {
                             continue;
                         }
                         // Let's check the proximity vs offline player location
-                        return _radiusCheck(
+                        if (_radiusCheck(
                             history_record.LastLocation.Value,
                             grid,
                             rule.RequiredProximityMeters
-                        );
+                        ))
+                            return true;
                     }
                 }
             }

@@ -20,6 +20,10 @@ namespace UnauthorizedFunSuppressionField.Tests {
             Assert.False(h.Griefable(grid));
             owner.Position = new Vector3D(30, 0, 0);
             Assert.True(h.Griefable(grid));
+            Player far_owner = h.AddPlayer(2);
+            h.Record(far_owner).LastLogin = DateTimeOffset.UtcNow.AddSeconds(-60);
+            far_owner.Position = new Vector3D(1000, 0, 0);
+            Assert.True(h.Griefable(h.AddGrid(2, 1))); // a near owner listed after a far one
         }
 
         [Fact]
@@ -39,6 +43,10 @@ namespace UnauthorizedFunSuppressionField.Tests {
             Assert.False(h.Griefable(grid));
             grid.Position = new Vector3D(0, 30, 0);
             Assert.True(h.Griefable(grid));
+            Player far_owner = h.AddPlayer(2);
+            far_owner.Position = new Vector3D(5000, 0, 0);
+            h.Server.Leave(far_owner);
+            Assert.True(h.Griefable(h.AddGrid(2, 1))); // a near owner listed after a far one
             record.LastLocation = null;
             Assert.False(h.Griefable(grid));
         }
