@@ -169,10 +169,10 @@ namespace UnauthorizedFunSuppressionField {
                     continue;
                 if (ownerHistory.LastLogout == null)
                     continue;
-                double secondsElapsedInactive = (
+                double days_elapsed_inactive = (
                     now - ownerHistory.LastLogout
                 ).Value.TotalDays;
-                if (secondsElapsedInactive >= grief_rule.GriefableInactivityDays)
+                if (days_elapsed_inactive >= grief_rule.GriefableInactivityDays)
                     return true;
             }
             return false;
