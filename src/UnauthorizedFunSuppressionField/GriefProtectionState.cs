@@ -27,8 +27,7 @@ namespace UnauthorizedFunSuppressionField {
         public Dictionary<long, GridProtectionState> GridStates { get; set; }
             = new Dictionary<long, GridProtectionState>();
         public GridProtectionState GetState(long grid_id) {
-            GridProtectionState result = null;
-            GridStates.TryGetValue(grid_id, out result);
+            GridStates.TryGetValue(grid_id, out var result);
             return result;
         }
 

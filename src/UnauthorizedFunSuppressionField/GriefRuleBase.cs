@@ -58,10 +58,7 @@ namespace UnauthorizedFunSuppressionField {
         )]
         public double RequiredProximityMeters {
             get => _requiredProximityMeters;
-            set {
-                double sanitized = Math.Max(0, value);
-                SetValue(ref _requiredProximityMeters, sanitized);
-            }
+            set => SetValue(ref _requiredProximityMeters, Math.Max(0, value));
         }
         public OnlineRuleConfig() { }
         public OnlineRuleConfig(

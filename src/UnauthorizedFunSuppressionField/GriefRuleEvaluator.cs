@@ -161,17 +161,15 @@ namespace UnauthorizedFunSuppressionField {
             DateTimeOffset now = DateTimeOffset.UtcNow;
             List<long> owners = grid.BigOwners;
             foreach (var owner_id in owners) {
-                ulong? steam_id = MyAPIGateway.Players.TryGetSteamId(owner_id);
-                if (!steam_id.HasValue)
-                    continue;
-                all_player_histories.Records.TryGetValue(steam_id.Value, out var ownerHistory);
+                ulong steam_id = MyAPIGateway.Players.TryGetSteamId(owner_id);
+                all_player_histories.Records.TryGetValue(steam_id, out var ownerHistory);
                 if (ownerHistory == null)
                     continue;
                 if (ownerHistory.LastLogout == null)
                     continue;
                 double days_elapsed_inactive = (
-                    now - ownerHistory.LastLogout
-                ).Value.TotalDays;
+                    now - ownerHistory.LastLogout.Value
+                ).TotalDays;
                 if (days_elapsed_inactive >= grief_rule.GriefableInactivityDays)
                     return true;
             }
